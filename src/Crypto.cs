@@ -1591,7 +1591,7 @@ namespace GARRODEX
                 {
                     // загружаем сертификат подписи
                     X509Certificate2 cert = new X509Certificate2();
-                    cert.Import(certPath, certPass, X509KeyStorageFlags.Exportable);
+                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
 
                     if (!cert.HasPrivateKey)
                     {
@@ -1966,7 +1966,7 @@ namespace GARRODEX
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
                     X509Certificate2 cert = new X509Certificate2();
-                    cert.Import(certPath, certPass, X509KeyStorageFlags.Exportable);
+                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
                     if (!cert.HasPrivateKey)
                     {
                         X509Store storeSign = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -2374,7 +2374,7 @@ namespace GARRODEX
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
                     X509Certificate2 cert = new X509Certificate2();
-                    cert.Import(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
+                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
 
@@ -3349,7 +3349,7 @@ namespace GARRODEX
                                 //Если подпись по id равна подписи в Id - проверить
                                 if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
                                 {
-                                    cert.Import(sd.XadesSignature.GetSigningCertificate().RawData);
+                                    cert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
                                     break;
                                 }
                             }
@@ -3437,7 +3437,7 @@ namespace GARRODEX
                                 foreach (Reference reference in ((SignedXml)sd.XadesSignature).SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
 
                                 var xcert = new X509Certificate2();
-                                xcert.Import(sd.XadesSignature.GetSigningCertificate().RawData);
+                                xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
 
                                 string keyUsage = "all";
                                 X509Extension[] exts = new X509Extension[xcert.Extensions.Count];
@@ -3464,7 +3464,7 @@ namespace GARRODEX
                                 {
                                     foreach (Microsoft.Xades.XadesSignedXml childXml in sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.CounterSignatureCollection)
                                     {
-                                        xcert.Import(childXml.GetSigningCertificate().RawData);
+                                        xcert = new X509Certificate2(childXml.GetSigningCertificate().RawData);
 
                                         nodeCount += "<counter_signature id='" + ((SignedXml)childXml).Signature.Id + "' serial='" + xcert.SerialNumber + "' thumbprint='" + xcert.Thumbprint + "' subject='" + xcert.Subject + "'/>";
                                     }
@@ -3521,7 +3521,7 @@ namespace GARRODEX
                                 if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
                                 {
                                     X509Certificate2 xcert = new X509Certificate2();
-                                    xcert.Import(sd.XadesSignature.GetSigningCertificate().RawData);
+                                    xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
 
                                     retStr += "<root><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><thumbprint>" + xcert.Thumbprint + "</thumbprint><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer>";
 
@@ -3602,7 +3602,7 @@ namespace GARRODEX
                 byte[] certBytes = Convert.FromBase64String(certData64);
 
                 X509Certificate2 xcert = new X509Certificate2();
-                xcert.Import(certBytes);
+                xcert = new X509Certificate2(certBytes);
 
                 retStr += "<root><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><thumbprint>" + xcert.Thumbprint + "</thumbprint><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer>";
 
