@@ -391,7 +391,7 @@ namespace GARRODEX
 
                             rett = 0;
                         }
-                        else { FormatErrorMessage(-1, "Параметр не найден."); rett = -1; }
+                        else { FormatErrorMessage(-1, "Параметр не найден."); return -1; }
                     }
                 }
                 else
@@ -1119,8 +1119,8 @@ namespace GARRODEX
 
                     doc.GetElementsByTagName("applications")[0].AppendChild(docAtt);
 
-                    cnt.Status = CheckStatus(cntName);
                     cnt.InnerData = doc.OuterXml;
+                    cnt.Status = CheckStatus(cntName);
                 }
                 else
                 {
@@ -1157,7 +1157,7 @@ namespace GARRODEX
                 {
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
 
-                    int fileSize = ConvertFromBase64String(docData64).Length;
+                    int fileSize = Convert.FromBase64String(docData64).Length;
 
                     if ((cnt.InnerData.Length + fileSize) > 10240000)
                     {
@@ -1226,8 +1226,8 @@ namespace GARRODEX
 
                     doc.GetElementsByTagName("applications")[0].AppendChild(docAtt);
 
-                    cnt.Status = CheckStatus(cntName);
                     cnt.InnerData = doc.OuterXml;
+                    cnt.Status = CheckStatus(cntName);
                 }
                 else
                 {
