@@ -2917,7 +2917,7 @@ namespace GARRODEX
 
                             if (items.Count == 0)
                             {
-                                FormatErrorMessage(-1, "Сертификат для расшифрования документа не найден."); return -1;
+                                continue;
                             }
 
                             if (items.Count > 0)
@@ -2949,6 +2949,11 @@ namespace GARRODEX
                                 }
                             }
                         }
+                    }
+
+                    if (doc1.GetElementsByTagName("EncryptedData").Count > 0)
+                    {
+                        FormatErrorMessage(-1, "Сертификат для расшифрования документа не найден."); return -1;
                     }
 
                     string strRet123 = "";
