@@ -2910,7 +2910,7 @@ namespace GARRODEX
                         {
                             string serialNumber = node.Attributes.GetNamedItem("Recipient").Value;
 
-                            X509Store StoreMy = new X509Store("MY", StoreLocation.CurrentUser);
+                            X509Store StoreMy = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                             StoreMy.Open(OpenFlags.ReadOnly);
                             var items = StoreMy.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
                             StoreMy.Close();

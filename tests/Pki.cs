@@ -7,7 +7,7 @@ namespace GARRODEX.Tests
 {
     /// <summary>
     /// The test PKI of pki/: a CA and its CRL trusted by Mono for the current user, Bob's certificate with its key
-    /// in the CurrentUser stores "My" and "MY". Alice, Carol (no digital signature) and Dave (untrusted) stay in files.
+    /// in the CurrentUser store "My", as certmgr puts them there. Alice, Carol (no digital signature) and Dave (untrusted) stay in files.
     /// </summary>
     public static class Pki
     {
@@ -26,13 +26,7 @@ namespace GARRODEX.Tests
                 Run("cert-sync", "--user \"" + File("ca.pem") + "\"");
                 Run("certmgr", "-add -crl CA \"" + File("ca.crl") + "\"");
                 Run("certmgr", "-importKey -c -p " + Password + " My \"" + File("bob.pfx") + "\"");
-                foreach (string storeName in new[] { "My", "MY" })
-                {
-                    X509Store store = new X509Store(storeName, StoreLocation.CurrentUser);
-                    store.Open(OpenFlags.ReadWrite);
-                    store.Add(Cert("bob"));
-                    store.Close();
-                }
+                Run("certmgr", "-add -c My \"" + File("bob.cer") + "\"");
                 installed = true;
             }
         }
