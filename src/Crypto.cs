@@ -479,7 +479,9 @@ namespace GARRODEX
 
                     if (img.Width != 93 | img.Height != 105)
                     {
+                        Image orig = img;
                         img = ResizeOrigImg(img);
+                        orig.Dispose();
                         logo_image64 = Convert.ToBase64String(ImageToByte(img));
                     }
 
@@ -684,6 +686,7 @@ namespace GARRODEX
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
 
                     XmlDocument doc = new XmlDocument();
+                    doc.PreserveWhitespace = true;
                     doc.LoadXml(cnt.InnerData);
 
                     string strRetVal = "";
@@ -1379,6 +1382,7 @@ namespace GARRODEX
             try
             {
                 byte[] docBytes = Convert.FromBase64String(GetAttachment(cntName, docName));
+                if (err.Code != 0) return -1;
                 File.WriteAllBytes(docPath, docBytes);
             }
             catch (Exception ex)
@@ -1498,6 +1502,8 @@ namespace GARRODEX
                             .ToArray()),
                         "Выбор сертификата", "Выберите сертификат с личной подписью", multy
                         );
+
+                    store.Close();
 
                     if (col.Count == 0)
                     {
@@ -1839,6 +1845,8 @@ namespace GARRODEX
                             .ToArray()),
                         "Выбор сертификата", "Выберите сертификат с личной подписью", multy
                         );
+
+                    store.Close();
 
                     if (col.Count == 0)
                     {
@@ -2496,7 +2504,7 @@ namespace GARRODEX
 
                         foreach (Reference reference in ((SignedXml)sd.XadesSignature).SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
 
-                        lst += "<signature id='" + ((SignedXml)sd.XadesSignature).Signature.Id + "' sign_type='" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "' child_id='" + sd.XadesSignature.GetContentReference().Uri.Replace("#SignatureValue", "Signature") + "' digest='" + Convert.ToBase64String(((SignedXml)sd.XadesSignature).SignatureValue) + "' createtime='" + String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime) + "' timestamp='" + (sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0 ? sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.GetXml().InnerText : "") + "' hash_algo='" + hash_algo + "' hash_algo_oid='" + CryptoConfig.MapNameToOID("SHA") + "' sig_algo='" + ((SignedXml)sd.XadesSignature).SignedInfo.SignatureMethod + "' sig_algo_oid='" + CryptoConfig.MapNameToOID("RSA") + "' cert='" + Convert.ToBase64String(sd.XadesSignature.GetSigningCertificate().GetRawCertData()) + "' />";
+                        lst += "<signature id='" + ((SignedXml)sd.XadesSignature).Signature.Id + "' sign_type='" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "' child_id='" + sd.XadesSignature.GetContentReference().Uri.Replace("#SignatureValue", "Signature") + "' digest='" + Convert.ToBase64String(((SignedXml)sd.XadesSignature).SignatureValue) + "' createtime='" + String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime) + "' timestamp='" + (sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0 ? sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.GetXml().InnerText : "") + "' hash_algo='" + hash_algo + "' hash_algo_oid='" + CryptoConfig.MapNameToOID(hash_algo.Substring(hash_algo.IndexOf('#') + 1)) + "' sig_algo='" + ((SignedXml)sd.XadesSignature).SignedInfo.SignatureMethod + "' sig_algo_oid='" + CryptoConfig.MapNameToOID("RSA") + "' cert='" + Convert.ToBase64String(sd.XadesSignature.GetSigningCertificate().GetRawCertData()) + "' />";
                     }
                     lst += "</root>";
                 }
@@ -2649,6 +2657,8 @@ namespace GARRODEX
                             .Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DataEncipherment, true)
                     .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName).ToArray()),
                     "Выбор сертификата", "Выберите сертификат получателя для шифрования", multySelection);
+
+                    store.Close();
 
                     if (col.Count == 0)
                     {
@@ -3171,6 +3181,8 @@ namespace GARRODEX
                     "Выбор сертификата", "Выберите сертификат", multy
                     );
 
+                store.Close();
+
                 if (col.Count == 0)
                 {
                     FormatErrorMessage(-1, "Сертификат не выбран."); return "";
@@ -3457,9 +3469,9 @@ namespace GARRODEX
                                 "<id>" + ((SignedXml)sd.XadesSignature).Signature.Id + "</id>" + 
                                 "<sign_type>" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "</sign_type>" +
                                 "<sign_value>" + Base64ToHex(Convert.ToBase64String(((SignedXml)sd.XadesSignature).SignatureValue)) + "</sign_value>" +
-                                "<hasstamp>" + ((string.IsNullOrEmpty(String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime))) ? "false" : "true") + "</hasstamp>" +
+                                "<hasstamp>" + ((sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count == 0) ? "false" : "true") + "</hasstamp>" +
                                 "<hash_algo>" + hash_algo + "</hash_algo>" +
-                                "<hash_algo_oid>" + CryptoConfig.MapNameToOID("SHA") + "</hash_algo_oid>" +
+                                "<hash_algo_oid>" + CryptoConfig.MapNameToOID(hash_algo.Substring(hash_algo.IndexOf('#') + 1)) + "</hash_algo_oid>" +
                                 "<sig_algo>" + ((SignedXml)sd.XadesSignature).SignedInfo.SignatureMethod + "</sig_algo>" +
                                 "<sig_algo_oid>" + CryptoConfig.MapNameToOID("RSA") + "</sig_algo_oid>" +
                                 "<certificate><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer><key_usage>" + keyUsage + "</key_usage></certificate>" +
@@ -3794,7 +3806,6 @@ namespace GARRODEX
         private System.Drawing.Image ResizeOrigImg(System.Drawing.Image image)
         {
             int iWidth, iHeight;
-            const double iMinSize = 100d;
 
             double coef, coef1, coef2;
 
@@ -3821,10 +3832,10 @@ namespace GARRODEX
                 }
             }
 
-            coef = 100d;
-            coef2 = 100d;
+            coef = 93d;
+            coef2 = 105d;
 
-            if (image.Height > image.Width)
+            if (image.Height * coef > image.Width * coef2)
             {
                 coef1 = (coef2 / image.Height);
                 iHeight = (int)(image.Height * coef1);
@@ -3832,17 +3843,17 @@ namespace GARRODEX
             }
             else
             {
-                coef = (coef2 / image.Width);
+                coef = (coef / image.Width);
                 iHeight = (int)(image.Height * coef);
                 iWidth = (int)(image.Width * coef);
             }
 
-            var newImage = new Bitmap((int)100, (int)100);
+            var newImage = new Bitmap((int)93, (int)105);
 
             using (var g = Graphics.FromImage(newImage))
             {
                 g.Clear(Color.Transparent);
-                g.DrawImage(image, (int)(((int)iMinSize - iWidth) / 2), (int)(((int)iMinSize - iHeight) / 2), iWidth, iHeight);
+                g.DrawImage(image, (int)((93 - iWidth) / 2), (int)((105 - iHeight) / 2), iWidth, iHeight);
 
                 g.Flush();
                 g.Dispose();
@@ -3966,10 +3977,9 @@ namespace GARRODEX
             string retVal = "";
             if (!string.IsNullOrEmpty(source))
             {
-                source = NormalizeHTML2(source);
-
                 try
                 {
+                    source = NormalizeHTML2(source);
                     retVal = source;
                 }
                 catch

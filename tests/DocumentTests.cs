@@ -96,7 +96,7 @@ namespace GARRODEX.Tests
         }
 
         [Fact]
-        public void SetDocInfoLogo_ResizesOtherImagesTo100x100Png()
+        public void SetDocInfoLogo_ResizesOtherImagesTo93x105Png()
         {
             string name = crypto.CreateDocument();
             MemoryStream png = new MemoryStream();
@@ -108,7 +108,7 @@ namespace GARRODEX.Tests
             string logo = content.Substring(start, content.IndexOf(");", start) - start);
             using (Image img = Image.FromStream(new MemoryStream(Convert.FromBase64String(logo))))
             {
-                Assert.Equal(new Size(100, 100), img.Size);
+                Assert.Equal(new Size(93, 105), img.Size);
                 Assert.Equal(ImageFormat.Png, img.RawFormat);
             }
         }
@@ -125,6 +125,13 @@ namespace GARRODEX.Tests
             Assert.Equal("<root></root>", crypto.GetRecipients(name));
             Assert.Equal(-1, crypto.AddRecipient(name, "", "", "", ""));
             Assert.Equal("Не указаны данные получателя.", crypto.GetLastError());
+
+            // reading the recipients leaves a signed document, whitespace and all, as it was
+            Pki.Install();
+            string signed = crypto.UploadDocument(crypto.ConvertToBase64String(crypto.GetDocumentContent(name).Replace("<header>", "<header>\n  ")), "");
+            string id = crypto.SignDocument2(signed, Pki.File("alice.pfx"), Pki.Password);
+            crypto.GetRecipients(signed);
+            Assert.Equal(1, crypto.ValidateSignature(signed, id));
         }
 
         [Fact]
@@ -183,6 +190,10 @@ namespace GARRODEX.Tests
             Assert.Equal(0, crypto.RemoveAttachment(name, "data.bin"));
             Assert.Equal(0, crypto.GetAttachmentsCount(name));
             Assert.Equal("<root><cnt name='" + name + "' status='Clean' /></root>", crypto.GetDocuments());
+
+            Assert.Equal(0, crypto.CompressDocument(name));
+            Assert.Equal(-1, crypto.SaveAttachment(name, "data.bin", saved));
+            Assert.Equal("Текущий статус электронного документа не позволяет выполнить операцию.", crypto.GetLastError());
         }
 
         [Fact]
