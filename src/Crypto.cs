@@ -1498,7 +1498,7 @@ namespace GARRODEX
                             .Find(X509FindType.FindByKeyUsage,
                                 X509KeyUsageFlags.DataEncipherment |
                                 X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true)
-                            .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName)
+                            .OrderByDescending(c => string.IsNullOrEmpty(c.FriendlyName) ? c.GetNameInfo(X509NameType.SimpleName, false) : c.FriendlyName)
                             .ToArray()),
                         "Выбор сертификата", "Выберите сертификат с личной подписью", multy
                         );
@@ -1841,7 +1841,7 @@ namespace GARRODEX
                             .Find(X509FindType.FindByKeyUsage,
                                 X509KeyUsageFlags.DataEncipherment |
                                 X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true)
-                            .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName)
+                            .OrderByDescending(c => string.IsNullOrEmpty(c.FriendlyName) ? c.GetNameInfo(X509NameType.SimpleName, false) : c.FriendlyName)
                             .ToArray()),
                         "Выбор сертификата", "Выберите сертификат с личной подписью", multy
                         );
@@ -2287,7 +2287,7 @@ namespace GARRODEX
                             .Find(X509FindType.FindByKeyUsage,
                                 X509KeyUsageFlags.DataEncipherment |
                                 X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true)
-                            .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName)
+                            .OrderByDescending(c => string.IsNullOrEmpty(c.FriendlyName) ? c.GetNameInfo(X509NameType.SimpleName, false) : c.FriendlyName)
                             .ToArray()),
                         "Выбор сертификата", "Выберите сертификат с личной подписью", multy
                         );
@@ -2655,7 +2655,7 @@ namespace GARRODEX
                     X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(new X509Certificate2Collection(store.Certificates
                             .Find(X509FindType.FindByTimeValid, DateTime.Now, true)
                             .Find(X509FindType.FindByKeyUsage, X509KeyUsageFlags.DataEncipherment, true)
-                    .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName).ToArray()),
+                    .OrderByDescending(c => string.IsNullOrEmpty(c.FriendlyName) ? c.GetNameInfo(X509NameType.SimpleName, false) : c.FriendlyName).ToArray()),
                     "Выбор сертификата", "Выберите сертификат получателя для шифрования", multySelection);
 
                     store.Close();
@@ -3176,7 +3176,7 @@ namespace GARRODEX
                             .Find(X509FindType.FindByKeyUsage,
                                 X509KeyUsageFlags.DataEncipherment |
                                 X509KeyUsageFlags.NonRepudiation | X509KeyUsageFlags.DigitalSignature, true)
-                            .OrderByDescending(с => string.IsNullOrEmpty(с.FriendlyName) ? с.GetNameInfo(X509NameType.SimpleName, false) : с.FriendlyName)
+                            .OrderByDescending(c => string.IsNullOrEmpty(c.FriendlyName) ? c.GetNameInfo(X509NameType.SimpleName, false) : c.FriendlyName)
                             .ToArray()),
                     "Выбор сертификата", "Выберите сертификат", multy
                     );
