@@ -1106,7 +1106,7 @@ namespace GARRODEX
                     href.InnerText = sDataUrl;
 
                     XmlAttribute size = doc.CreateAttribute("size");
-                    size.InnerText = (fileBytes.Length).ToString();
+                    size.InnerText = fileBytes.Length.ToString();
 
                     XmlElement att_name = doc.CreateElement("name", "http://www.w3.org/1999/xhtml");
                     att_name.InnerText = Path.GetFileName(docPath);
@@ -1213,7 +1213,7 @@ namespace GARRODEX
                     href.InnerText = sDataUrl;
 
                     XmlAttribute size = doc.CreateAttribute("size");
-                    size.InnerText = (fileSize).ToString();
+                    size.InnerText = fileSize.ToString();
 
                     XmlElement att_name = doc.CreateElement("name", "http://www.w3.org/1999/xhtml");
                     att_name.InnerText = Path.GetFileName(docName);
@@ -1559,7 +1559,7 @@ namespace GARRODEX
 
                     cnt.Status = CntStat.Signed;
                     cnt.InnerData = signDoc.Document.InnerXml;
-                    sigId = ((SignedXml)signDoc.XadesSignature).Signature.Id;
+                    sigId = signDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -1679,7 +1679,7 @@ namespace GARRODEX
 
                     cnt.Status = CntStat.Signed;
                     cnt.InnerData = signDoc.Document.OuterXml;
-                    sigId = ((SignedXml)signDoc.XadesSignature).Signature.Id;
+                    sigId = signDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -1790,7 +1790,7 @@ namespace GARRODEX
 
                     cnt.Status = CntStat.Signed;
                     cnt.InnerData = signDoc.Document.OuterXml;
-                    sigId = ((SignedXml)signDoc.XadesSignature).Signature.Id;
+                    sigId = signDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -1880,7 +1880,7 @@ namespace GARRODEX
                     foreach (SignatureDocument sd in xs.Load(doc1))
                     {
                         //Если подпись по id равна подписи в Id - добавить контрподпись
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             using (var signer = parameters.Signer = new Signer(cert))
                             {
@@ -1901,7 +1901,7 @@ namespace GARRODEX
                                     {
                                         foreach (SignatureDocument signature in xs.Load(stream))
                                         {
-                                            if (((SignedXml)signature.XadesSignature).Signature.Id == sigId)
+                                            if (signature.XadesSignature.Signature.Id == sigId)
                                             {
                                                 signatureDoc = signature;
 
@@ -1936,7 +1936,7 @@ namespace GARRODEX
                         FormatErrorMessage(-1, "Визируемая подпись не найдена."); return "";
                     }
                     cnt.Status = CntStat.Signed;
-                    retStr = ((SignedXml)signatureDoc.XadesSignature).Signature.Id;
+                    retStr = signatureDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -2033,7 +2033,7 @@ namespace GARRODEX
                     foreach (SignatureDocument sd in xs.Load(doc1))
                     {
                         //Если подпись по id равна подписи в Id - добавить контрподпись
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             using (var signer = parameters.Signer = new Signer(cert))
                             {
@@ -2054,7 +2054,7 @@ namespace GARRODEX
                                     {
                                         foreach (SignatureDocument signature in xs.Load(stream))
                                         {
-                                            if (((SignedXml)signature.XadesSignature).Signature.Id == sigId)
+                                            if (signature.XadesSignature.Signature.Id == sigId)
                                             {
                                                 signatureDoc = signature;
 
@@ -2089,7 +2089,7 @@ namespace GARRODEX
                         FormatErrorMessage(-1, "Визируемая подпись не найдена."); return "";
                     }
                     cnt.Status = CntStat.Signed;
-                    retStr = ((SignedXml)signatureDoc.XadesSignature).Signature.Id;
+                    retStr = signatureDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -2181,7 +2181,7 @@ namespace GARRODEX
                     foreach (SignatureDocument sd in xs.Load(doc1))
                     {
                         //Если подпись по id равна подписи в Id - добавить контрподпись
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             using (var signer = parameters.Signer = new Signer(cert))
                             {
@@ -2202,7 +2202,7 @@ namespace GARRODEX
                                     {
                                         foreach (SignatureDocument signature in xs.Load(stream))
                                         {
-                                            if (((SignedXml)signature.XadesSignature).Signature.Id == sigId)
+                                            if (signature.XadesSignature.Signature.Id == sigId)
                                             {
                                                 signatureDoc = signature;
 
@@ -2237,7 +2237,7 @@ namespace GARRODEX
                         FormatErrorMessage(-1, "Визируемая подпись не найдена."); return "";
                     }
                     cnt.Status = CntStat.Signed;
-                    retStr = ((SignedXml)signatureDoc.XadesSignature).Signature.Id;
+                    retStr = signatureDoc.XadesSignature.Signature.Id;
                 }
                 else
                 {
@@ -2311,11 +2311,11 @@ namespace GARRODEX
                     foreach (SignatureDocument sd in xs.Load(doc))
                     {
                         //Если подпись по id равна подписи в Id - удалить
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             if (sd.XadesSignature.GetSigningCertificate().Thumbprint == cert.Thumbprint)
                             {
-                                if (((SignedXml)sd.XadesSignature).Signature.SignedInfo.References[0] is Reference firstRef && firstRef.Uri == "#electronic-document")
+                                if (sd.XadesSignature.Signature.SignedInfo.References[0] is Reference firstRef && firstRef.Uri == "#electronic-document")
                                 {
                                     sd.XadesSignature.GetSignatureElement().ParentNode.RemoveChild(sd.XadesSignature.GetSignatureElement());
                                 }
@@ -2394,11 +2394,11 @@ namespace GARRODEX
 
                     foreach (SignatureDocument sd in xs.Load(doc))
                     {
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             if (sd.XadesSignature.GetSigningCertificate().Thumbprint == cert.Thumbprint)
                             {
-                                if (((SignedXml)sd.XadesSignature).Signature.SignedInfo.References[0] is Reference firstRef && firstRef.Uri == "#electronic-document")
+                                if (sd.XadesSignature.Signature.SignedInfo.References[0] is Reference firstRef && firstRef.Uri == "#electronic-document")
                                 {
                                     sd.XadesSignature.GetSignatureElement().ParentNode.RemoveChild(sd.XadesSignature.GetSignatureElement());
                                 }
@@ -2502,9 +2502,9 @@ namespace GARRODEX
                     {
                         string hash_algo = "";
 
-                        foreach (Reference reference in ((SignedXml)sd.XadesSignature).SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
+                        foreach (Reference reference in sd.XadesSignature.SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
 
-                        lst += "<signature id='" + ((SignedXml)sd.XadesSignature).Signature.Id + "' sign_type='" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "' child_id='" + sd.XadesSignature.GetContentReference().Uri.Replace("#SignatureValue", "Signature") + "' digest='" + Convert.ToBase64String(((SignedXml)sd.XadesSignature).SignatureValue) + "' createtime='" + String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime) + "' timestamp='" + (sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0 ? sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.GetXml().InnerText : "") + "' hash_algo='" + hash_algo + "' hash_algo_oid='" + CryptoConfig.MapNameToOID(hash_algo.Substring(hash_algo.IndexOf('#') + 1)) + "' sig_algo='" + ((SignedXml)sd.XadesSignature).SignedInfo.SignatureMethod + "' sig_algo_oid='" + CryptoConfig.MapNameToOID("RSA") + "' cert='" + Convert.ToBase64String(sd.XadesSignature.GetSigningCertificate().GetRawCertData()) + "' />";
+                        lst += "<signature id='" + sd.XadesSignature.Signature.Id + "' sign_type='" + (sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") ? "1" : "0") + "' child_id='" + sd.XadesSignature.GetContentReference().Uri.Replace("#SignatureValue", "Signature") + "' digest='" + Convert.ToBase64String(sd.XadesSignature.SignatureValue) + "' createtime='" + String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime) + "' timestamp='" + (sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0 ? sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.GetXml().InnerText : "") + "' hash_algo='" + hash_algo + "' hash_algo_oid='" + CryptoConfig.MapNameToOID(hash_algo.Substring(hash_algo.IndexOf('#') + 1)) + "' sig_algo='" + sd.XadesSignature.SignedInfo.SignatureMethod + "' sig_algo_oid='" + CryptoConfig.MapNameToOID("RSA") + "' cert='" + Convert.ToBase64String(sd.XadesSignature.GetSigningCertificate().GetRawCertData()) + "' />";
                     }
                     lst += "</root>";
                 }
@@ -2548,11 +2548,11 @@ namespace GARRODEX
                     {
                         if (xs.Validate(sd).IsValid)
                         {
-                            retStr += "<signature id='" + ((SignedXml)sd.XadesSignature).Signature.Id + "' sign_type='" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "' validation='Valid'/>";
+                            retStr += "<signature id='" + sd.XadesSignature.Signature.Id + "' sign_type='" + (sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") ? "1" : "0") + "' validation='Valid'/>";
                         }
                         else
                         {
-                            retStr += "<signature id='" + ((SignedXml)sd.XadesSignature).Signature.Id + "' sign_type='" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "' validation='Invalid'/>";
+                            retStr += "<signature id='" + sd.XadesSignature.Signature.Id + "' sign_type='" + (sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") ? "1" : "0") + "' validation='Invalid'/>";
                         }
                     }
 
@@ -2600,7 +2600,7 @@ namespace GARRODEX
                     foreach (SignatureDocument sd in xs.Load(doc))
                     {
                         //Если подпись по id равна подписи в Id - проверить
-                        if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                        if (sd.XadesSignature.Signature.Id == sigId)
                         {
                             if (xs.Validate(sd).IsValid)
                             {
@@ -2829,7 +2829,7 @@ namespace GARRODEX
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(strXML);
 
-                    foreach (XmlNode record in ((XmlElement)doc.GetElementsByTagName("root")[0]).ChildNodes)
+                    foreach (XmlNode record in doc.GetElementsByTagName("root")[0].ChildNodes)
                     {
                         byte[] certBytes = Convert.FromBase64String(record.Attributes.GetNamedItem("data").Value);
 
@@ -3250,7 +3250,7 @@ namespace GARRODEX
                             foreach (SignatureDocument sd in sds)
                             {
                                 //Если подпись по id равна подписи в Id и есть штамп времени - отрисовывать
-                                if (((SignedXml)sd.XadesSignature).Signature.Id == sigId && sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0)
+                                if (sd.XadesSignature.Signature.Id == sigId && sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count > 0)
                                 {
                                     TimeStampToken tst = new TimeStampToken(sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection[0].EncapsulatedTimeStamp.PkiData);
                                     retStr = @"<root>";
@@ -3311,7 +3311,7 @@ namespace GARRODEX
                             foreach (SignatureDocument sd in sds)
                             {
                                 //Если подпись по id равна подписи в Id - отрисовывать
-                                if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                                if (sd.XadesSignature.Signature.Id == sigId)
                                 {
                                     retStr = String.Format("{0}", sd.XadesSignature.XadesObject.QualifyingProperties.SignedProperties.SignedSignatureProperties.SigningTime);
                                     break;
@@ -3364,7 +3364,7 @@ namespace GARRODEX
                             foreach (SignatureDocument sd in sds)
                             {
                                 //Если подпись по id равна подписи в Id - проверить
-                                if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                                if (sd.XadesSignature.Signature.Id == sigId)
                                 {
                                     cert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
                                     break;
@@ -3447,11 +3447,11 @@ namespace GARRODEX
 
                         foreach (SignatureDocument sd in sds)
                         {
-                            if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                            if (sd.XadesSignature.Signature.Id == sigId)
                             {
                                 string hash_algo = "";
 
-                                foreach (Reference reference in ((SignedXml)sd.XadesSignature).SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
+                                foreach (Reference reference in sd.XadesSignature.SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
 
                                 var xcert = new X509Certificate2();
                                 xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
@@ -3466,13 +3466,13 @@ namespace GARRODEX
                                 }
 
                                 retStr += "<signature>" +
-                                "<id>" + ((SignedXml)sd.XadesSignature).Signature.Id + "</id>" + 
-                                "<sign_type>" + ((sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") == true) ? "1" : "0") + "</sign_type>" +
-                                "<sign_value>" + Base64ToHex(Convert.ToBase64String(((SignedXml)sd.XadesSignature).SignatureValue)) + "</sign_value>" +
+                                "<id>" + sd.XadesSignature.Signature.Id + "</id>" + 
+                                "<sign_type>" + (sd.XadesSignature.XadesObject.Id.Contains("CounterSignature") ? "1" : "0") + "</sign_type>" +
+                                "<sign_value>" + Base64ToHex(Convert.ToBase64String(sd.XadesSignature.SignatureValue)) + "</sign_value>" +
                                 "<hasstamp>" + ((sd.XadesSignature.XadesObject.QualifyingProperties.UnsignedProperties.UnsignedSignatureProperties.SignatureTimeStampCollection.Count == 0) ? "false" : "true") + "</hasstamp>" +
                                 "<hash_algo>" + hash_algo + "</hash_algo>" +
                                 "<hash_algo_oid>" + CryptoConfig.MapNameToOID(hash_algo.Substring(hash_algo.IndexOf('#') + 1)) + "</hash_algo_oid>" +
-                                "<sig_algo>" + ((SignedXml)sd.XadesSignature).SignedInfo.SignatureMethod + "</sig_algo>" +
+                                "<sig_algo>" + sd.XadesSignature.SignedInfo.SignatureMethod + "</sig_algo>" +
                                 "<sig_algo_oid>" + CryptoConfig.MapNameToOID("RSA") + "</sig_algo_oid>" +
                                 "<certificate><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer><key_usage>" + keyUsage + "</key_usage></certificate>" +
                                 "</signature>";
@@ -3483,7 +3483,7 @@ namespace GARRODEX
                                     {
                                         xcert = new X509Certificate2(childXml.GetSigningCertificate().RawData);
 
-                                        nodeCount += "<counter_signature id='" + ((SignedXml)childXml).Signature.Id + "' serial='" + xcert.SerialNumber + "' thumbprint='" + xcert.Thumbprint + "' subject='" + xcert.Subject + "'/>";
+                                        nodeCount += "<counter_signature id='" + childXml.Signature.Id + "' serial='" + xcert.SerialNumber + "' thumbprint='" + xcert.Thumbprint + "' subject='" + xcert.Subject + "'/>";
                                     }
                                 }
                             }
@@ -3535,7 +3535,7 @@ namespace GARRODEX
                             foreach (SignatureDocument sd in sds)
                             {
                                 //Если подпись по id равна подписи в Id - отрисовывать
-                                if (((SignedXml)sd.XadesSignature).Signature.Id == sigId)
+                                if (sd.XadesSignature.Signature.Id == sigId)
                                 {
                                     X509Certificate2 xcert = new X509Certificate2();
                                     xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
@@ -3811,7 +3811,7 @@ namespace GARRODEX
 
             foreach (var prop in image.PropertyItems)
             {
-                if (prop.Id == PropertyTagOrientation || prop.Id == PropertyTagExifOrientation || prop.Id == PropertyTagOrientation)
+                if (prop.Id == PropertyTagOrientation || prop.Id == PropertyTagExifOrientation)
                 {
                     var val = prop.Value[0];
                     if (val == 6)
@@ -3848,12 +3848,12 @@ namespace GARRODEX
                 iWidth = (int)(image.Width * coef);
             }
 
-            var newImage = new Bitmap((int)93, (int)105);
+            var newImage = new Bitmap(93, 105);
 
             using (var g = Graphics.FromImage(newImage))
             {
                 g.Clear(Color.Transparent);
-                g.DrawImage(image, (int)((93 - iWidth) / 2), (int)((105 - iHeight) / 2), iWidth, iHeight);
+                g.DrawImage(image, (93 - iWidth) / 2, (105 - iHeight) / 2, iWidth, iHeight);
 
                 g.Flush();
                 g.Dispose();
