@@ -1065,13 +1065,9 @@ namespace GARRODEX
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        XmlNamespaceManager mgr = new XmlNamespaceManager(doc.NameTable);
-                        mgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             XmlNode node = doc.GetElementsByTagName("applications")[0];
-                            XmlNode childNode = node.ChildNodes[i];
                             XmlNode docNode = node.ChildNodes[i].ChildNodes[0];
 
                             if (docNode.NodeType != XmlNodeType.Whitespace)
@@ -1172,13 +1168,9 @@ namespace GARRODEX
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        XmlNamespaceManager mgr = new XmlNamespaceManager(doc.NameTable);
-                        mgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             XmlNode node = doc.GetElementsByTagName("applications")[0];
-                            XmlNode childNode = node.ChildNodes[i];
                             XmlNode docNode = node.ChildNodes[i].ChildNodes[0];
 
                             if (docNode.NodeType != XmlNodeType.Whitespace)
@@ -1270,9 +1262,6 @@ namespace GARRODEX
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        XmlNamespaceManager mgr = new XmlNamespaceManager(doc.NameTable);
-                        mgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             XmlNode node = doc.GetElementsByTagName("applications")[0];
@@ -1333,13 +1322,9 @@ namespace GARRODEX
 
                     if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                     {
-                        XmlNamespaceManager mgr = new XmlNamespaceManager(doc.NameTable);
-                        mgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                         for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
                         {
                             XmlNode node = doc.GetElementsByTagName("applications")[0];
-                            XmlNode childNode = node.ChildNodes[i];
                             XmlNode docNode = node.ChildNodes[i].ChildNodes[0];
 
                             if (docNode.NodeType != XmlNodeType.Whitespace)
@@ -1439,9 +1424,6 @@ namespace GARRODEX
 
                 if (doc.GetElementsByTagName("applications")[0]?.ChildNodes.Count > 0)
                 {
-                    XmlNamespaceManager mgr = new XmlNamespaceManager(doc.NameTable);
-                    mgr.AddNamespace("xn", "http://www.w3.org/1999/xhtml");
-
                     string nodeFill = "<docs>";
 
                     for (int i = 0; i < doc.GetElementsByTagName("applications")[0].ChildNodes.Count; i++)
@@ -1490,7 +1472,6 @@ namespace GARRODEX
                     OpenFlags of = (OpenFlags)flags;
                     X509SelectionFlag multy = X509SelectionFlag.SingleSelection;
                     store.Open(of);
-                    var certs = store.Certificates;
 
                     X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(
                         new X509Certificate2Collection(store.Certificates
@@ -1596,8 +1577,7 @@ namespace GARRODEX
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
                     // загружаем сертификат подписи
-                    X509Certificate2 cert = new X509Certificate2();
-                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
+                    X509Certificate2 cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
 
                     if (!cert.HasPrivateKey)
                     {
@@ -1712,10 +1692,9 @@ namespace GARRODEX
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
                     // загружаем сертификат подписи
-                    X509Certificate2 cert = new X509Certificate2();
                     X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
-                    cert = new X509Certificate2(store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, true)[0]);
+                    X509Certificate2 cert = new X509Certificate2(store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, true)[0]);
                     store.Close();
                     if (cert == null)
                     {
@@ -1833,7 +1812,6 @@ namespace GARRODEX
                     OpenFlags of = (OpenFlags)flags;
                     X509SelectionFlag multy = X509SelectionFlag.SingleSelection;
                     store.Open(of);
-                    var certs = store.Certificates;
 
                     X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(
                         new X509Certificate2Collection(store.Certificates
@@ -1973,8 +1951,7 @@ namespace GARRODEX
 
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
-                    X509Certificate2 cert = new X509Certificate2();
-                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
+                    X509Certificate2 cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.Exportable);
                     if (!cert.HasPrivateKey)
                     {
                         X509Store storeSign = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -2125,10 +2102,9 @@ namespace GARRODEX
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
                     // загружаем сертификат подписи
-                    X509Certificate2 cert = new X509Certificate2();
                     X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                     store.Open(OpenFlags.ReadOnly);
-                    cert = new X509Certificate2(store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, true)[0]);
+                    X509Certificate2 cert = new X509Certificate2(store.Certificates.Find(X509FindType.FindByThumbprint, certThumbprint, true)[0]);
                     store.Close();
                     if (cert == null)
                     {
@@ -2279,7 +2255,6 @@ namespace GARRODEX
                     OpenFlags of = (OpenFlags)flags;
                     X509SelectionFlag multy = X509SelectionFlag.SingleSelection;
                     store.Open(of);
-                    var certs = store.Certificates;
 
                     X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(
                         new X509Certificate2Collection(store.Certificates
@@ -2381,8 +2356,7 @@ namespace GARRODEX
 
                 if ((st != CntStat.Crypted) && (st != CntStat.Compressed))
                 {
-                    X509Certificate2 cert = new X509Certificate2();
-                    cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
+                    X509Certificate2 cert = new X509Certificate2(certPath, certPass, X509KeyStorageFlags.DefaultKeySet);
 
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
 
@@ -2650,7 +2624,6 @@ namespace GARRODEX
                     OpenFlags of = (OpenFlags)flags;
                     X509SelectionFlag multySelection = (X509SelectionFlag)multy;
                     store.Open(of);
-                    var certs = store.Certificates;
 
                     X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(new X509Certificate2Collection(store.Certificates
                             .Find(X509FindType.FindByTimeValid, DateTime.Now, true)
@@ -2824,10 +2797,8 @@ namespace GARRODEX
                 {
                     X509Certificate2Collection col = new X509Certificate2Collection();
 
-                    string strXML = certData;
-
                     XmlDocument doc = new XmlDocument();
-                    doc.LoadXml(strXML);
+                    doc.LoadXml(certData);
 
                     foreach (XmlNode record in doc.GetElementsByTagName("root")[0].ChildNodes)
                     {
@@ -3025,9 +2996,7 @@ namespace GARRODEX
                 {
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
 
-                    string strDoc = cnt.InnerData;
-
-                    byte[] buffer = Encoding.UTF8.GetBytes(strDoc);
+                    byte[] buffer = Encoding.UTF8.GetBytes(cnt.InnerData);
 
                     using (MemoryStream origin = new MemoryStream())
                     {
@@ -3036,8 +3005,7 @@ namespace GARRODEX
                             compress.Write(buffer, 0, buffer.Length);
                         }
 
-                        string rett = Convert.ToBase64String(origin.ToArray());
-                        cnt.InnerData = rett;
+                        cnt.InnerData = Convert.ToBase64String(origin.ToArray());
                     }
                     cnt.Status = CntStat.Compressed;
                 }
@@ -3075,8 +3043,7 @@ namespace GARRODEX
                         {
                             using (StreamReader sw = new StreamReader(decompress))
                             {
-                                string strDoc = sw.ReadToEnd();
-                                cnt.InnerData = strDoc;
+                                cnt.InnerData = sw.ReadToEnd();
                             }
                         }
                     }
@@ -3168,7 +3135,6 @@ namespace GARRODEX
                 OpenFlags of = (OpenFlags)flags;
                 X509SelectionFlag multy = X509SelectionFlag.SingleSelection;
                 store.Open(of);
-                var certs = store.Certificates;
 
                 X509Certificate2Collection col = X509Certificate2UI.SelectFromCollection(
                     new X509Certificate2Collection(store.Certificates
@@ -3453,8 +3419,7 @@ namespace GARRODEX
 
                                 foreach (Reference reference in sd.XadesSignature.SignedInfo.References) { hash_algo = reference.DigestMethod; break; }
 
-                                var xcert = new X509Certificate2();
-                                xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
+                                var xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
 
                                 string keyUsage = "all";
                                 X509Extension[] exts = new X509Extension[xcert.Extensions.Count];
@@ -3537,8 +3502,7 @@ namespace GARRODEX
                                 //Если подпись по id равна подписи в Id - отрисовывать
                                 if (sd.XadesSignature.Signature.Id == sigId)
                                 {
-                                    X509Certificate2 xcert = new X509Certificate2();
-                                    xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
+                                    X509Certificate2 xcert = new X509Certificate2(sd.XadesSignature.GetSigningCertificate().RawData);
 
                                     retStr += "<root><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><thumbprint>" + xcert.Thumbprint + "</thumbprint><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer>";
 
@@ -3618,8 +3582,7 @@ namespace GARRODEX
             {
                 byte[] certBytes = Convert.FromBase64String(certData64);
 
-                X509Certificate2 xcert = new X509Certificate2();
-                xcert = new X509Certificate2(certBytes);
+                X509Certificate2 xcert = new X509Certificate2(certBytes);
 
                 retStr += "<root><version>" + xcert.Version + "</version><serial>" + xcert.SerialNumber + "</serial><thumbprint>" + xcert.Thumbprint + "</thumbprint><subject>" + xcert.Subject + "</subject><validity_from>" + xcert.GetEffectiveDateString() + "</validity_from><validity_till>" + xcert.GetExpirationDateString() + "</validity_till><issuer>" + xcert.Issuer + "</issuer>";
 
