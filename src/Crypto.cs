@@ -319,8 +319,8 @@ namespace GARRODEX
         /// <returns>Содержимое документа в формате XML.</returns>
         public string GetDocumentContent(string cntName)
         {
-            string rettr = "";
-            if (cntName == "") { FormatErrorMessage(-1, "Не указано имя электронного документа."); return rettr; }
+            string retStr = "";
+            if (cntName == "") { FormatErrorMessage(-1, "Не указано имя электронного документа."); return retStr; }
             try
             {
                 ZenrivikContainer cnt = cs.GetCnt(cntName);
@@ -330,7 +330,7 @@ namespace GARRODEX
                     FormatErrorMessage(-1, "Электронный документ не найден."); return "";
                 }
 
-                rettr = cnt.InnerData;
+                retStr = cnt.InnerData;
             }
             catch (Exception ex)
             {
@@ -338,7 +338,7 @@ namespace GARRODEX
                 return ex.Message;
             }
             FormatErrorMessage(0, "");
-            return rettr;
+            return retStr;
         }
         #endregion /* Главные методы */
 
@@ -492,17 +492,17 @@ namespace GARRODEX
                     ZenrivikContainer cnt = cs.GetCnt(cntName);
                     string strDoc = cnt.InnerData;
 
-                    int idst = strDoc.IndexOf("<style");
-                    if (idst > 0)
+                    int styleIndex = strDoc.IndexOf("<style");
+                    if (styleIndex > 0)
                     {
-                        int idde = strDoc.IndexOf("background:", idst);
-                        if (idde > 0)
+                        int backgroundIndex = strDoc.IndexOf("background:", styleIndex);
+                        if (backgroundIndex > 0)
                         {
-                            int idgg = strDoc.IndexOf(");", idde) + 2;
+                            int backgroundEnd = strDoc.IndexOf(");", backgroundIndex) + 2;
 
-                            if (idgg > 0)
+                            if (backgroundEnd > 0)
                             {
-                                string str = strDoc.Substring(idde, idgg - idde);
+                                string str = strDoc.Substring(backgroundIndex, backgroundEnd - backgroundIndex);
                                 if (!string.IsNullOrEmpty(str))
                                 {
                                     strDoc = strDoc.Replace(str, "background:url(Data:image/png;base64," + logo_image64 + ");");
@@ -2667,7 +2667,7 @@ namespace GARRODEX
                         {
                             RSACryptoServiceProvider publicKey = (RSACryptoServiceProvider)co.PublicKey.Key;
 
-                            EncryptedKey keyFile1 = new EncryptedKey()
+                            EncryptedKey encryptedKey = new EncryptedKey()
                             {
                                 CipherData = new CipherData(EncryptedXml.EncryptKey(key.Key, publicKey, false)),
                                 EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url),
@@ -2675,8 +2675,8 @@ namespace GARRODEX
                                 CarriedKeyName = keyName
                             };
 
-                            keyFile1.KeyInfo.AddClause(new KeyInfoName(keyFile1.Recipient));
-                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(keyFile1));
+                            encryptedKey.KeyInfo.AddClause(new KeyInfoName(encryptedKey.Recipient));
+                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
                         }
 
                         EncryptedXml.ReplaceElement(element, data1, false);
@@ -2747,7 +2747,7 @@ namespace GARRODEX
                         {
                             RSACryptoServiceProvider publicKey = (RSACryptoServiceProvider)co.PublicKey.Key;
 
-                            EncryptedKey keyFile1 = new EncryptedKey()
+                            EncryptedKey encryptedKey = new EncryptedKey()
                             {
                                 CipherData = new CipherData(EncryptedXml.EncryptKey(key.Key, publicKey, false)),
                                 EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url),
@@ -2755,8 +2755,8 @@ namespace GARRODEX
                                 CarriedKeyName = keyName
                             };
 
-                            keyFile1.KeyInfo.AddClause(new KeyInfoName(keyFile1.Recipient));
-                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(keyFile1));
+                            encryptedKey.KeyInfo.AddClause(new KeyInfoName(encryptedKey.Recipient));
+                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
                         }
 
                         EncryptedXml.ReplaceElement(element, data1, false);
@@ -2836,7 +2836,7 @@ namespace GARRODEX
                         {
                             RSACryptoServiceProvider publicKey = (RSACryptoServiceProvider)co.PublicKey.Key;
 
-                            EncryptedKey keyFile1 = new EncryptedKey()
+                            EncryptedKey encryptedKey = new EncryptedKey()
                             {
                                 CipherData = new CipherData(EncryptedXml.EncryptKey(key.Key, publicKey, false)),
                                 EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url),
@@ -2844,8 +2844,8 @@ namespace GARRODEX
                                 CarriedKeyName = keyName
                             };
 
-                            keyFile1.KeyInfo.AddClause(new KeyInfoName(keyFile1.Recipient));
-                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(keyFile1));
+                            encryptedKey.KeyInfo.AddClause(new KeyInfoName(encryptedKey.Recipient));
+                            data1.KeyInfo.AddClause(new KeyInfoEncryptedKey(encryptedKey));
                         }
 
                         EncryptedXml.ReplaceElement(element, data1, false);
@@ -2891,10 +2891,10 @@ namespace GARRODEX
                         {
                             string serialNumber = node.Attributes.GetNamedItem("Recipient").Value;
 
-                            X509Store StoreMy = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-                            StoreMy.Open(OpenFlags.ReadOnly);
-                            var items = StoreMy.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
-                            StoreMy.Close();
+                            X509Store storeMy = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                            storeMy.Open(OpenFlags.ReadOnly);
+                            var items = storeMy.Certificates.Find(X509FindType.FindBySerialNumber, serialNumber, false);
+                            storeMy.Close();
 
                             if (items.Count == 0)
                             {
@@ -2937,14 +2937,14 @@ namespace GARRODEX
                         FormatErrorMessage(-1, "Сертификат для расшифрования документа не найден."); return -1;
                     }
 
-                    string strRet123 = "";
+                    string strDoc = "";
                     if (doc1.OuterXml.Contains("<?xml") || doc1.OuterXml.Contains("<!--?xml"))
                     {
-                        strRet123 = doc1.OuterXml;
+                        strDoc = doc1.OuterXml;
                     }
                     else
                     {
-                        strRet123 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + doc1.OuterXml;
+                        strDoc = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + doc1.OuterXml;
                     }
 
                     XmlDocument xsltDoc = new XmlDocument();
@@ -2958,13 +2958,13 @@ namespace GARRODEX
 
                     StringWriter results = new StringWriter();
 
-                    using (XmlReader reader = XmlReader.Create(new StringReader(strRet123)))
+                    using (XmlReader reader = XmlReader.Create(new StringReader(strDoc)))
                     {
                         transform.Transform(reader, null, results);
                     }
 
-                    strRet123 = results.ToString();
-                    cnt.InnerData = strRet123.Replace("UTF-16", "UTF-8").Replace("utf-16", "UTF-8");
+                    strDoc = results.ToString();
+                    cnt.InnerData = strDoc.Replace("UTF-16", "UTF-8").Replace("utf-16", "UTF-8");
                     
                     cnt.Status = CheckStatus(cntName);
                 }
