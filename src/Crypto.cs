@@ -1609,7 +1609,7 @@ namespace GARRODEX
 
                         if (keyUsageExt != null)
                         {
-                            if (!keyUsageExt?.KeyUsages.ToString().Contains("DigitalSignature") == true)
+                            if (!keyUsageExt.KeyUsages.ToString().Contains("DigitalSignature"))
                             {
                                 FormatErrorMessage(-1, "Сертификат не предназначен для создания цифровой подписи."); return "";
                             }
@@ -1719,7 +1719,7 @@ namespace GARRODEX
 
                         if (keyUsageExt != null)
                         {
-                            if (!keyUsageExt?.KeyUsages.ToString().Contains("DigitalSignature") == true)
+                            if (!keyUsageExt.KeyUsages.ToString().Contains("DigitalSignature"))
                             {
                                 FormatErrorMessage(-1, "Сертификат не предназначен для создания цифровой подписи."); return "";
                             }
@@ -1982,7 +1982,7 @@ namespace GARRODEX
 
                         if (keyUsageExt != null)
                         {
-                            if (!keyUsageExt?.KeyUsages.ToString().Contains("DigitalSignature") == true)
+                            if (!keyUsageExt.KeyUsages.ToString().Contains("DigitalSignature"))
                             {
                                 FormatErrorMessage(-1, "Сертификат не предназначен для создания цифровой подписи."); return "";
                             }
@@ -2129,7 +2129,7 @@ namespace GARRODEX
 
                         if (keyUsageExt != null)
                         {
-                            if (!keyUsageExt?.KeyUsages.ToString().Contains("DigitalSignature") == true)
+                            if (!keyUsageExt.KeyUsages.ToString().Contains("DigitalSignature"))
                             {
                                 FormatErrorMessage(-1, "Сертификат не предназначен для создания цифровой подписи."); return "";
                             }
